@@ -1,0 +1,24 @@
+using Microsoft.Extensions.Configuration;
+using System;
+using System.IO;
+
+namespace VNAExtractor
+{
+    public static class ConfigurationHandler
+    {
+        public static IConfiguration Configuration { get; }
+
+        static ConfigurationHandler()
+        {
+            Configuration = new ConfigurationBuilder()
+                .SetBasePath(Directory.GetCurrentDirectory())
+                .AddJsonFile("appsettings.json", optional: false, reloadOnChange: true)
+                .AddJsonFile("formatdefinitions.json", optional: false, reloadOnChange: true)
+                .Build();
+        }
+
+        public static string SearchDirectory => Configuration["AppSettings:SearchDirectory"] ?? throw new InvalidOperationException("SearchDirectory not configured");
+        public static string OutputFile => Configuration["AppSettings:OutputFile"] ?? throw new InvalidOperationException("OutputFile not configured");
+        public static int CheckInterval => int.Parse(Configuration["AppSettings:CheckInterval"] ?? throw new InvalidOperationException("CheckInterval not configured"));
+    }
+}
