@@ -1,7 +1,7 @@
 /*
- * Loads appsettings.json once from the current working directory, not the executable's folder, and
- * exposes the required settings. A missing key throws InvalidOperationException; a missing JSON
- * file makes the first access fail.
+ * Loads appsettings.json and formatdefinitions.json once from the current working directory, not
+ * the executable's folder, and exposes the required settings. A missing key throws
+ * InvalidOperationException; a missing JSON file makes the first access fail.
  */
 using Microsoft.Extensions.Configuration;
 using System;
@@ -17,7 +17,8 @@ namespace VNAExtractor
         {
             var builder = new ConfigurationBuilder()
                 .SetBasePath(Directory.GetCurrentDirectory())
-                .AddJsonFile("appsettings.json", optional: false, reloadOnChange: true);
+                .AddJsonFile("appsettings.json", optional: false, reloadOnChange: true)
+                .AddJsonFile("formatdefinitions.json", optional: false, reloadOnChange: true);
 
             Configuration = builder.Build();
         }

@@ -38,6 +38,7 @@ namespace VNAExtractor
             ClientSize = new System.Drawing.Size(282, 253);
             Icon = (System.Drawing.Icon)resources.GetObject("$this.Icon");
             Name = "Form1";
+            StartPosition = System.Windows.Forms.FormStartPosition.Manual;
             Text = "Form1";
             ResumeLayout(false);
         }

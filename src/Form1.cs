@@ -22,7 +22,7 @@ namespace VNAExtractor
     /// All controls are created in the constructor and placed by SetupCustomComponents. Afterwards
     /// only their text, size or visibility changes.
     /// </summary>
-    public class Form1 : Form
+    public class VNAPositionExtractor : Form
     {
         private readonly Label lblCurrentFile;
         private readonly Button btnProcess;
@@ -64,7 +64,7 @@ namespace VNAExtractor
         private string currentPosition;
         private System.ComponentModel.IContainer components;
 
-        public Form1()
+        public VNAPositionExtractor()
         {
             // Creates the component container first; SetupCustomComponents later replaces the size
             // set here.

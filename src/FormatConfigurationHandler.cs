@@ -1,6 +1,6 @@
 /*
  * Turns a DataOut fragment into a position string using the format definitions in
- * appsettings.json. The definitions are bound again on every call, so a reloaded file takes effect
+ * formatdefinitions.json. The definitions are bound again on every call, so a reloaded file takes effect
  * at the next extraction. ExtractBasedOnFormat looks up the definition for the FMT type and swaps
  * in a dds-specific variant if one exists. It then reads each listed element with ExtractValue,
  * strips the configured substrings with ProcessValue, joins the pieces and adds a prefix, possibly
@@ -8,6 +8,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Drawing;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Microsoft.Extensions.Configuration;
@@ -50,7 +51,7 @@ namespace VNAExtractor
             return charsToRemove.Aggregate(value, (current, c) => current.Replace(c, ""));
         }
         
-        public static ExtractionResult ExtractBasedOnFormat(string content, string formatType, string ddsType)
+        public static ExtractionResult ExtractBasedOnFormat(string content, string formatType, string ddsType, string? lastSavedPosition = null)
         {
             var formatDefinitions = GetFormatDefinitions();
             var result = new ExtractionResult { FmtType = formatType, DdsType = ddsType, Result = string.Empty, SourceValues = string.Empty };
@@ -139,6 +140,68 @@ namespace VNAExtractor
             }
 
             return result;
+        }
+
+        /// <summary>
+        /// Maps a buffer marker to its translation; an absent section gives an empty dictionary.
+        /// </summary>
+        public static Dictionary<string, string> GetBufferTranslations()
+        {
+            return ConfigurationHandler.Configuration
+                .GetSection("AppSettings:BufferTranslations")
+                .Get<Dictionary<string, string>>()
+                ?? new Dictionary<string, string>();
+        }
+
+        /// <summary>
+        /// A position is prefix;TB;place. A buffer position names a buffer in its TB part instead of
+        /// an aisle; the buffer lies in the aisle of the reference, so "B;PUF" with {"PUF": "000;00"}
+        /// and reference "R;12;034;05" gives "B;12;000;00". Anything else comes back as it is.
+        /// </summary>
+        public static string ApplyBufferTransformation(string position, string? lastSavedPosition)
+        {
+            var translations = GetBufferTranslations();
+            var parts = position.Split(';');
+            var bufferKey = FindBufferKey(parts, translations);
+            var reference = lastSavedPosition?.Split(';');
+            if (bufferKey == null || reference == null || reference.Length < 2 || FindBufferKey(reference, translations) != null)
+            {
+                return position;
+            }
+
+            return string.Join(";", parts[0], reference[1], translations[bufferKey]);
+        }
+
+        private static string? FindBufferKey(string[] parts, Dictionary<string, string> translations)
+        {
+            return parts.Length < 2
+                ? null
+                : translations.Keys.FirstOrDefault(key => parts[1].Contains(key, StringComparison.OrdinalIgnoreCase));
+        }
+
+        /// <summary>
+        /// The display name and colour of the position's prefix part from AppSettings:PrefixDisplay;
+        /// an unlisted prefix part shows as it is, in black.
+        /// </summary>
+        public static (string prefix, Color color) GetPrefixDisplayInfo(string position)
+        {
+            var prefix = position.Split(';')[0];
+            var display = ConfigurationHandler.Configuration.GetSection($"AppSettings:PrefixDisplay:{prefix}");
+            if (string.IsNullOrEmpty(display["Name"]))
+            {
+                return (prefix, Color.Black);
+            }
+
+            return (display["Name"]!, Color.FromName(display["Color"] ?? "Black"));
+        }
+
+        /// <summary>
+        /// "R;12;034;05" shows as "12-034-05"; a position without ';' shows as it is.
+        /// </summary>
+        public static string FormatPositionForDisplay(string position)
+        {
+            var parts = position.Split(';');
+            return parts.Length < 2 ? position : string.Join("-", parts.Skip(1));
         }
 
         private static readonly Regex XmlTagRegex = new(
