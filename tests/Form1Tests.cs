@@ -1,6 +1,7 @@
+using System;
 using System.Diagnostics;
-using System.IO;
 using System.Drawing;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
@@ -15,13 +16,26 @@ namespace VNAExtractor.Tests
 
         private static string Text(Form1 form, string label) => Get<Label>(form, label).Text;
 
+        private static Form1 Run(Action<Form1> use)
+        {
+            var form = Open();
+            try
+            {
+                use(form);
+            }
+            finally
+            {
+                form.Close();
+            }
+            return form;
+        }
+
         [Fact]
         public void StartWritesTheNewestPositionAndEachPassPicksUpNewerMessages()
         {
             Reset();
             Log(Rack("09:05:00", "12;034;06"), Rack("09:00:00", "12;034;05"));
-            var form = Open();
-            try
+            Run(form =>
             {
                 Assert.True(form.TopMost);
                 Assert.Equal("VNA Extractor v1.9", form.Text);
@@ -34,11 +48,7 @@ namespace VNAExtractor.Tests
                 Assert.Equal("Rack", Text(form, "lblPrefixName"));
                 Assert.Equal(Color.Blue, Get<Label>(form, "lblPrefixName").ForeColor);
                 Assert.StartsWith("Last Updated: 20", Text(form, "lblLatestTimestamp"));
-            }
-            finally
-            {
-                form.Close();
-            }
+            });
         }
 
         [Fact]
@@ -46,19 +56,14 @@ namespace VNAExtractor.Tests
         {
             Reset();
             Log(Rack("09:00:00", "12;034;05"));
-            var form = Open();
-            try
+            Run(form =>
             {
                 Log(Rack("09:01:00", "12;034;07"));
                 Click(form, "btnProcess");
                 Assert.Equal("R;12;034;07", ReadOutput());
                 Assert.Equal("12-034-07", Text(form, "lblFormattedPosition"));
                 Assert.Equal("File: scanner.log", Text(form, "lblCurrentFile"));
-            }
-            finally
-            {
-                form.Close();
-            }
+            });
         }
 
         [Fact]
@@ -66,8 +71,7 @@ namespace VNAExtractor.Tests
         {
             Reset();
             Log(Rack("09:00:00", "12;034;05"));
-            var form = Open();
-            try
+            Run(form =>
             {
                 File.Delete(Output);
                 Click(form, "btnResendPosition");
@@ -76,11 +80,7 @@ namespace VNAExtractor.Tests
                 Assert.True(notice.Visible);
                 Assert.Equal("Position written!", notice.Text);
                 Assert.True(WaitFor(() => !notice.Visible, 3000));
-            }
-            finally
-            {
-                form.Close();
-            }
+            });
         }
 
         [Fact]
@@ -89,8 +89,7 @@ namespace VNAExtractor.Tests
             Reset();
             Log(Rack("09:05:00", "12;034;06"), Rack("09:00:00", "12;034;05"),
                 Message("09:07:00", "<DataOut dds=\"A1\"><FMT02><PUFFER>PUF</PUFFER></FMT02></DataOut>"));
-            var form = Open();
-            try
+            Run(form =>
             {
                 var list = Get<ListView>(form, "lstAllPositions");
                 Click(form, "btnToggleLog");
@@ -107,11 +106,7 @@ namespace VNAExtractor.Tests
                 Assert.False(list.Visible);
                 Assert.True(form.Width < 400);
                 Assert.Equal("▼ Show Log", Get<Button>(form, "btnToggleLog").Text);
-            }
-            finally
-            {
-                form.Close();
-            }
+            });
         }
 
         [Fact]
@@ -119,16 +114,11 @@ namespace VNAExtractor.Tests
         {
             Reset();
             Log(Rack("09:00:00", "12;034;05"));
-            var form = Open();
-            try
+            Run(form =>
             {
                 Assert.True(WaitFor(() => Text(form, "lblNextCheck") == "Next check in: 2 seconds"));
                 Assert.True(WaitFor(() => Text(form, "lblNextCheck") == "Next check in: 1 seconds", 1500));
-            }
-            finally
-            {
-                form.Close();
-            }
+            });
         }
 
         [Fact]
@@ -136,8 +126,7 @@ namespace VNAExtractor.Tests
         {
             Reset();
             Directory.Delete(Logs);
-            var form = Open();
-            try
+            Run(form =>
             {
                 Click(form, "btnProcess");
                 Assert.Contains("Directory not found", Text(form, "lblCurrentFile"));
@@ -146,11 +135,7 @@ namespace VNAExtractor.Tests
                 Click(form, "btnProcess");
                 Assert.Contains("No .log files found.", Text(form, "lblCurrentFile"));
                 Assert.Null(ReadOutput());
-            }
-            finally
-            {
-                form.Close();
-            }
+            });
         }
 
         [Fact]
@@ -159,8 +144,7 @@ namespace VNAExtractor.Tests
             Reset();
             Log(Rack("09:00:00", "12;034;05"),
                 Message("09:01:00", "<DataOut dds=\"A1\"><FMT02><PUFFER>PUF</PUFFER></FMT02></DataOut>"));
-            var form = Open();
-            try
+            Run(form =>
             {
                 Assert.Equal("B;12;000;00", ReadOutput());
                 Click(form, "btnProcess");
@@ -168,11 +152,7 @@ namespace VNAExtractor.Tests
                 Assert.Equal(Color.DarkOrange, Get<Label>(form, "lblPrefixName").ForeColor);
                 Assert.Equal("12-000-00", Text(form, "lblFormattedPosition"));
                 Assert.Equal("B;12;000;00", ReadOutput());
-            }
-            finally
-            {
-                form.Close();
-            }
+            });
         }
 
         [Fact]
@@ -180,8 +160,7 @@ namespace VNAExtractor.Tests
         {
             Reset();
             Log(Rack("09:00:00", "12;034;05"));
-            var form = Open();
-            try
+            var closed = Run(form =>
             {
                 foreach (var key in new[] { "F5", "Down" })
                 {
@@ -190,15 +169,11 @@ namespace VNAExtractor.Tests
                     Assert.True(WaitFor(() => ReadOutput() == "R;12;034;05", 5000), key);
                     Assert.True(Get<Label>(form, "lblF5Status").Visible);
                 }
-            }
-            finally
-            {
-                form.Close();
-            }
-            Assert.False(Get<Timer>(form, "timer").Enabled);
-            Assert.False(Get<Timer>(form, "updateTimer").Enabled);
-            var hook = Get<GlobalKeyboardHook>(form, "globalKeyboardHook");
-            Assert.Equal(System.IntPtr.Zero, typeof(GlobalKeyboardHook).GetField("hookId", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(hook));
+            });
+            Assert.False(Get<Timer>(closed, "timer").Enabled);
+            Assert.False(Get<Timer>(closed, "updateTimer").Enabled);
+            var hook = Get<GlobalKeyboardHook>(closed, "globalKeyboardHook");
+            Assert.Equal(IntPtr.Zero, typeof(GlobalKeyboardHook).GetField("hookId", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(hook));
         }
     }
 }
