@@ -680,28 +680,28 @@ namespace VNAExtractor
                 SourceValues = string.Empty
             };
 
-            var nestedFileMatch = Regex.Match(rootSegment, @"<DataOut[^>]+>(.*?)</DataOut>", RegexOptions.Singleline);
-            if (!nestedFileMatch.Success)
+            var dataOutMatch = Regex.Match(rootSegment, @"<DataOut[^>]+>(.*?)</DataOut>", RegexOptions.Singleline);
+            if (!dataOutMatch.Success)
                 return result;
 
-            string nestedContent = nestedFileMatch.Value;
+            string dataOutContent = dataOutMatch.Value;
 
             // Extract DDS type from DataOut tag
-            var ddsMatch = Regex.Match(nestedContent, @"dds=""([^""]+)""");
+            var ddsMatch = Regex.Match(dataOutContent, @"dds=""([^""]+)""");
             result.DdsType = ddsMatch.Success ? ddsMatch.Groups[1].Value : string.Empty;
 
             // Check for each format definition in configuration
             var formatDefinitions = FormatConfigurationHandler.GetFormatDefinitions();
             foreach (var formatKey in formatDefinitions.Keys)
             {
-                if (nestedContent.Contains($"<{formatKey}"))
+                if (dataOutContent.Contains($"<{formatKey}"))
                 {
                     result.FmtType = formatKey;
                     break;
                 }
             }
 
-            ExtractBasedOnFormat(nestedContent, result, lastSavedPosition);
+            ExtractBasedOnFormat(dataOutContent, result, lastSavedPosition);
             return result;
         }
 
