@@ -15,12 +15,11 @@ namespace VNAExtractor
 
         static ConfigurationHandler()
         {
-            var builder = new ConfigurationBuilder()
+            Configuration = new ConfigurationBuilder()
                 .SetBasePath(Directory.GetCurrentDirectory())
                 .AddJsonFile("appsettings.json", optional: false, reloadOnChange: true)
-                .AddJsonFile("formatdefinitions.json", optional: false, reloadOnChange: true);
-
-            Configuration = builder.Build();
+                .AddJsonFile("formatdefinitions.json", optional: false, reloadOnChange: true)
+                .Build();
         }
 
         public static string SearchDirectory => Configuration["AppSettings:SearchDirectory"] 

@@ -443,8 +443,7 @@ namespace VNAExtractor
                 // Expand width and set new height
                 Width = ExpandedWidth;
                 lstAllPositions.Size = new Size(760, 185);
-                int newHeight = lstAllPositions.Location.Y + lstAllPositions.Height + 45;
-                Height = newHeight;
+                Height = lstAllPositions.Location.Y + lstAllPositions.Height + 45;
                 
                 // Position at bottom right
                 Left = rightEdge - Width;
@@ -520,8 +519,7 @@ namespace VNAExtractor
                                 var result = ProcessRootSegmentWithDetails(segmentContent, lastSavedPosition);
                                 if (!string.IsNullOrWhiteSpace(result.Result))
                                 {
-                                    var transformedResult = FormatConfigurationHandler.ApplyBufferTransformation(result.Result, lastSavedPosition);
-                                    extractedValues = transformedResult;
+                                    extractedValues = FormatConfigurationHandler.ApplyBufferTransformation(result.Result, lastSavedPosition);
                                     usedFileName = logFiles[0].Name;
                                     UpdateStatus($"Monitoring file: {usedFileName}");
                                     break; // Stop at first segment with valid Source Values
