@@ -509,22 +509,13 @@ namespace VNAExtractor
                     // Evaluate segments one by one until we find one with valid Source Values
                     foreach (var rootSegment in rootSegments)
                     {
-                        // Access Content property via reflection
-                        var contentProperty = rootSegment.GetType().GetProperty("Content");
-                        if (contentProperty != null)
+                        var result = ProcessRootSegmentWithDetails(rootSegment.Content, lastSavedPosition);
+                        if (!string.IsNullOrWhiteSpace(result.Result))
                         {
-                            string? segmentContent = contentProperty.GetValue(rootSegment) as string;
-                            if (!string.IsNullOrEmpty(segmentContent))
-                            {
-                                var result = ProcessRootSegmentWithDetails(segmentContent, lastSavedPosition);
-                                if (!string.IsNullOrWhiteSpace(result.Result))
-                                {
-                                    extractedValues = FormatConfigurationHandler.ApplyBufferTransformation(result.Result, lastSavedPosition);
-                                    usedFileName = logFiles[0].Name;
-                                    UpdateStatus($"Monitoring file: {usedFileName}");
-                                    break; // Stop at first segment with valid Source Values
-                                }
-                            }
+                            extractedValues = FormatConfigurationHandler.ApplyBufferTransformation(result.Result, lastSavedPosition);
+                            usedFileName = logFiles[0].Name;
+                            UpdateStatus($"Monitoring file: {usedFileName}");
+                            break; // Stop at first segment with valid Source Values
                         }
                     }
                 }
